@@ -2,6 +2,8 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 namespace PdfToolkit;
+/// <summary>Which key a protected value belongs to; Legacy is the old format without entropy.</summary>
+public enum DataPurpose : byte { Legacy, License, Renderer }
 /// <summary>Protects small local secrets with the current Windows account key.</summary>
 public static class LocalDataProtection
 {

@@ -196,7 +196,7 @@ internal sealed class PdfPrintWindow : Window
                         settings.MarginTop = settings.MarginBottom = settings.MarginLeft = settings.MarginRight = 0;
                         settings.ShouldPrintBackgrounds = true;
                         settings.ShouldPrintHeaderAndFooter = false;
-                        if (dialog.PageRangeSelection == System.Windows.Controls.PageRangeSelection.UserPageRange) settings.PageRanges = dialog.PageRange.PageFrom + "-" + dialog.PageRange.PageTo;
+                        if (dialog.PageRangeSelection == System.Windows.Controls.PageRangeSelection.UserPages) settings.PageRanges = dialog.PageRange.PageFrom + "-" + dialog.PageRange.PageTo;
                         var status = await core.PrintAsync(settings);
                         if (status == CoreWebView2PrintStatus.Succeeded) completion.TrySetResult(true);
                         else throw new IOException(status == CoreWebView2PrintStatus.PrinterUnavailable ? "The selected printer is unavailable. Check its connection and try again." : "Windows could not queue the print job.");

@@ -71,3 +71,9 @@ internal static class AuthenticodePolicy
 		}
 	}
 }
+
+internal static class TrustedPublisher
+{
+	// SHA-256 fingerprints of the approved installer publisher certificates; empty while none is pinned.
+	internal static readonly IReadOnlyCollection<string> Sha256 = [];
+}
