@@ -2,9 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text.Json;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Interop;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using Microsoft.Win32;
@@ -17,6 +20,9 @@ internal sealed class MainWindow : Window
 	private const string AppOrigin = "https://" + AppHost;
 	private readonly WebView2 browser = new();
 	private readonly PdfFileTransfer transfer = new();
+	private readonly ExportTransfer exports = new(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads"));
+	private readonly ExportDestination destinations = new();
+	private readonly CloudFolders cloud = new(DesktopPreferences.DirectoryPath);
 	private readonly List<string> waiting = new();
 	private CoreWebView2Environment environment;
 	private bool pageLoaded;
@@ -28,9 +34,13 @@ internal sealed class MainWindow : Window
 		Height = 800;
 		Content = browser;
 		waiting.AddRange(files);
-		Loaded += async (_, _) => await InitializeAsync();
+		Loaded += async (_, _) => {
+			_ = Task.Run(() => CrashReports.FlushAsync(CancellationToken.None));
+			await InitializeAsync();
+		};
 		Closed += (_, _) => {
 			transfer.Dispose();
+			exports.Dispose();
 			browser.Dispose();
 		};
 	}
@@ -157,6 +167,71 @@ internal sealed class MainWindow : Window
 				}
 				return null;
 			}
+			case "print":
+				return await PdfPrintWindow.PrintAsync(this, Convert.FromBase64String(message.GetProperty("data").GetString()), message.GetProperty("name").GetString(), environment, message.GetProperty("pages").GetUInt32());
+			case "export.choose": {
+				string id = message.GetProperty("format").GetString();
+				ExportDestination.Format format = ExportDestination.Formats.FirstOrDefault(item => item.Id == id) ?? throw new InvalidDataException("Unknown export format.");
+				NativeLicense.Require(format.Id);
+				SaveFileDialog dialog = new() { Filter = format.Label + "|*" + format.Extension, FileName = message.GetProperty("name").GetString(), DefaultExt = format.Extension };
+				if (message.TryGetProperty("provider", out JsonElement provider) && !string.IsNullOrEmpty(provider.GetString())) {
+					dialog.InitialDirectory = cloud.Resolve(provider.GetString());
+				}
+				return dialog.ShowDialog(this) == true ? destinations.Reserve(dialog.FileName, format.Extension) : null;
+			}
+			case "export.begin": {
+				string name = message.GetProperty("name").GetString();
+				return exports.Begin(name, message.GetProperty("size").GetInt64(), destinations.Take(message.GetProperty("token").GetString(), Path.GetExtension(name)));
+			}
+			case "export.append":
+				exports.Append(message.GetProperty("ticket").GetString(), message.GetProperty("offset").GetInt64(), Convert.FromBase64String(message.GetProperty("data").GetString()));
+				return null;
+			case "export.finish":
+				return exports.Finish(message.GetProperty("ticket").GetString());
+			case "export.cancel":
+				exports.Cancel(message.GetProperty("ticket").GetString());
+				return null;
+			case "signatures.verify":
+				NativeLicense.Require("verify");
+				return PdfSignatureVerifier.Verify(Convert.FromBase64String(message.GetProperty("data").GetString()));
+			case "clipboard.copy":
+				ClipboardText.Copy(message.GetProperty("text").GetString(), message.GetProperty("html").GetString());
+				return null;
+			case "preferences.read": {
+				DesktopPreferences preferences = DesktopPreferences.Read();
+				ManagedDesktopPolicy policy = ManagedDesktopPolicy.Read();
+				return new { preferences, policy, externalUpdates = policy.ExternalUpdates, checkAutomatically = policy.CheckAutomatically(preferences), downloadAutomatically = policy.DownloadAutomatically(preferences), allowCrashReports = policy.AllowCrashReports };
+			}
+			case "preferences.save": {
+				bool crashReports = message.GetProperty("crashReports").GetBoolean();
+				new DesktopPreferences(message.GetProperty("autoCheckUpdates").GetBoolean(), message.GetProperty("downloadUpdates").GetBoolean(), crashReports).Save();
+				if (!crashReports) {
+					CrashReports.Clear();
+				}
+				return null;
+			}
+			case "cloud.read":
+				return new { providers = CloudFolders.Providers, folders = cloud.Read() };
+			case "cloud.set": {
+				string provider = message.GetProperty("provider").GetString();
+				if (message.TryGetProperty("clear", out JsonElement clear) && clear.GetBoolean()) {
+					cloud.Set(provider, null);
+				} else {
+					OpenFolderDialog dialog = new() { Title = "Choose the synced folder" };
+					if (dialog.ShowDialog(this) == true) {
+						cloud.Set(provider, dialog.FolderName);
+					}
+				}
+				return new { providers = CloudFolders.Providers, folders = cloud.Read() };
+			}
+			case "reader.status": {
+				(string application, string executable) = DefaultPdfReader.GetCurrentApplication();
+				return new { isDefault = DefaultPdfReader.GetStatus(), application, executable };
+			}
+			case "reader.set":
+				return DefaultPdfReader.MakeDefault(new WindowInteropHelper(this).Handle);
+			case "fonts.list":
+				return OfficeFonts.Available();
 			default:
 				throw new InvalidOperationException("Unknown command: " + command);
 		}
