@@ -51,8 +51,8 @@ static class NativeEntitlement
         var iat = c.GetProperty("iat").GetInt64();
         var exp = c.GetProperty("exp").GetInt64();
         if (typ is not ("valvitor-license-v1" or "valvitor-license-offline-v1") ||
-            c.GetProperty("iss").GetString() != "https://telrotro.example" ||
-            c.GetProperty("product").GetString() != "farinotech-pdf" ||
+            c.GetProperty("iss").GetString() != "https://license-issuer.example" ||
+            c.GetProperty("product").GetString() != "zalnoto-pdf" ||
             c.GetProperty("d").GetString() != installation ||
             iat < 1577836800000 || iat > now + 300000 || exp <= now || exp <= iat ||
             (exp - iat) > (typ == "valvitor-license-offline-v1" ? 365L : 7L) * 86400000 ||
@@ -164,6 +164,7 @@ static class NativeEntitlement
 }
 static class NativeLicense
 {
+    internal const string PublicKey = "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEooeDJw+ChCsKu4wPMvVM/gHcl+48PM+aparuM00QGF+9aAgi/ULGQxepKy9hN4quFN2up5jzzkOGUZwvPb0m9Q==";
     static string PathName => Path.Combine(LicenseDevice.DirectoryPath, "entitlement.bin");
     internal static string Token()
     {
@@ -184,7 +185,7 @@ static class NativeLicense
             var c = d.RootElement;
             if (c.GetProperty("requiresOnline").GetBoolean()) return null;
             var token = Token();
-            var key = "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEooeDJw+ChCsKu4wPMvVM/gHcl+48PM+aparuM00QGF+9aAgi/ULGQxepKy9hN4quFN2up5jzzkOGUZwvPb0m9Q==";
+            var key = PublicKey;
             var installation = LicenseDevice.InstallationId();
             return NativeEntitlement.Verify(token, key, installation,
                 c.GetProperty("now").GetInt64());
@@ -202,7 +203,7 @@ static class NativeLicense
             try
             {
                 NativeEntitlement.Verify(legacyToken,
-                    "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEooeDJw+ChCsKu4wPMvVM/gHcl+48PM+aparuM00QGF+9aAgi/ULGQxepKy9hN4quFN2up5jzzkOGUZwvPb0m9Q==",
+                    PublicKey,
                     LicenseDevice.InstallationId(),
                     z.RootElement.GetProperty("now").GetInt64());
                 Store(legacyToken);

@@ -19,6 +19,33 @@ internal sealed class AccountSignInWindow : Window
 
 	internal bool NotifyCancellation { get; set; }
 
+	internal AccountSignInWindow(string value)
+	{
+		address = AuthorizeAddress(value);
+		Title = "Sign in · TelroTro";
+		Width = 520;
+		Height = 720;
+		browser = new WebView2();
+		status = new TextBlock { Margin = new Thickness(8), TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
+		Button retry = new() { Content = "Retry", Margin = new Thickness(4), Padding = new Thickness(12, 2, 12, 2) };
+		retry.Click += Retry_Click;
+		Button close = new() { Content = "Close", Margin = new Thickness(4), Padding = new Thickness(12, 2, 12, 2) };
+		close.Click += Close_Click;
+		DockPanel footer = new();
+		DockPanel.SetDock(close, Dock.Right);
+		DockPanel.SetDock(retry, Dock.Right);
+		footer.Children.Add(close);
+		footer.Children.Add(retry);
+		footer.Children.Add(status);
+		DockPanel root = new();
+		DockPanel.SetDock(footer, Dock.Bottom);
+		root.Children.Add(footer);
+		root.Children.Add(browser);
+		Content = root;
+		Closed += Window_Closed;
+		Loaded += async (_, _) => await InitializeAsync();
+	}
+
 	internal static bool IsAccountAddress(string value)
 	{
 		return Uri.TryCreate(value, UriKind.Absolute, out Uri url) && url.Scheme == "https" && url.Host == "telrotro.com" && url.IsDefaultPort && url.UserInfo.Length == 0;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
@@ -157,6 +158,12 @@ internal sealed class MainWindow : Window
 		}
 	}
 
+	private static object LicenseStatus()
+	{
+		// An offline licence is issued for this installation's id.
+		return new { license = NativeLicense.Status(), identity = LicenseDevice.PublicIdentity() };
+	}
+
 	private async Task<object> RunAsync(string command, JsonElement message)
 	{
 		switch (command) {
@@ -232,6 +239,22 @@ internal sealed class MainWindow : Window
 				return DefaultPdfReader.MakeDefault(new WindowInteropHelper(this).Handle);
 			case "fonts.list":
 				return OfficeFonts.Available();
+			case "account.signin": {
+				AccountSignInWindow window = new("https://telrotro.com/authorize.html#" + Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant()) { Owner = this };
+				window.ShowDialog();
+				return null;
+			}
+			case "license.status":
+				return LicenseStatus();
+			case "license.import": {
+				OpenFileDialog dialog = new() { Filter = "Licence files (*.lic;*.txt)|*.lic;*.txt|All files (*.*)|*.*" };
+				if (dialog.ShowDialog(this) == true) {
+					string token = File.ReadAllText(dialog.FileName).Trim();
+					LicenseClock.AcceptOffline(token, NativeLicense.PublicKey, LicenseDevice.InstallationId());
+					NativeLicense.Store(token);
+				}
+				return LicenseStatus();
+			}
 			default:
 				throw new InvalidOperationException("Unknown command: " + command);
 		}
