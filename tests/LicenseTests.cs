@@ -125,6 +125,7 @@ public sealed class LicenseTests : IDisposable
         var error = Assert.Throws<InvalidDataException>(() => LicenseClock.Accept(token, PublicKey(key), Installation));
         Assert.Equal("A fresh online license check is required.", error.Message);
         Assert.Throws<InvalidDataException>(() => LicenseDevice.Sign("aprivo-device-v1|activate|short|challenge"));
+        Assert.Throws<InvalidDataException>(() => LicenseDevice.StoreSession(new string('x', 5001)));
     }
 
     [Fact]

@@ -177,8 +177,8 @@ internal sealed class MainWindow : Window
 			case "print":
 				return await PdfPrintWindow.PrintAsync(this, Convert.FromBase64String(message.GetProperty("data").GetString()), message.GetProperty("name").GetString(), environment, message.GetProperty("pages").GetUInt32());
 			case "export.choose": {
-				string id = message.GetProperty("format").GetString();
-				ExportDestination.Format format = ExportDestination.Formats.FirstOrDefault(item => item.Id == id) ?? throw new InvalidDataException("Unknown export format.");
+				string formatId = message.GetProperty("format").GetString();
+				ExportDestination.Format format = ExportDestination.Formats.FirstOrDefault(item => item.Id == formatId) ?? throw new InvalidDataException("Unknown export format.");
 				NativeLicense.Require(format.Id);
 				SaveFileDialog dialog = new() { Filter = format.Label + "|*" + format.Extension, FileName = message.GetProperty("name").GetString(), DefaultExt = format.Extension };
 				if (message.TryGetProperty("provider", out JsonElement provider) && !string.IsNullOrEmpty(provider.GetString())) {
@@ -229,7 +229,7 @@ internal sealed class MainWindow : Window
 						cloud.Set(provider, dialog.FolderName);
 					}
 				}
-				return new { providers = CloudFolders.Providers, folders = cloud.Read() };
+				return null;
 			}
 			case "reader.status": {
 				(string application, string executable) = DefaultPdfReader.GetCurrentApplication();
