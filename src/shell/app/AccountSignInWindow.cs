@@ -125,6 +125,10 @@ internal sealed class AccountSignInWindow : Window
 
 	private async void Retry_Click(object sender, RoutedEventArgs e)
 	{
+		if (browser.CoreWebView2 != null) {
+			browser.CoreWebView2.Navigate(address.AbsoluteUri);
+			return;
+		}
 		await InitializeAsync();
 	}
 
