@@ -1,18 +1,7 @@
 using System;
-using System.Data;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Reflection;
-using System.Reflection.Emit;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Principal;
-using System.Text;
-using System.Text.Json;
 using Microsoft.Win32;
-using System.Windows;
-using System.Windows.Controls;
 namespace PdfToolkit;
 internal sealed record ManagedDesktopPolicy(
     bool Enterprise = false,

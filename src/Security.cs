@@ -1,26 +1,10 @@
 using System;
-using System.CodeDom;
 using System.Collections.Generic;
-using System.ComponentModel;
-using System.Data;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
-using System.Net.Http;
-using System.Reflection;
-using System.Reflection.Emit;
-using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
-using Microsoft.CSharp;
-using Microsoft.Win32;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
 namespace PdfToolkit;
 static class NativeEntitlement
 {
