@@ -21,14 +21,14 @@ static class CrashReports
         var build = typeof(CrashReports).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
         var architecture = RuntimeInformation.ProcessArchitecture.ToString().ToLowerInvariant();
         var os = Environment.OSVersion.Version.ToString();
-        var area_category = area.StartsWith("WebView2", StringComparison.Ordinal) ? "renderer" : area == "UI error" ? "ui" : area == "Unhandled process error" ? "process" : "background";
+        var category = area.StartsWith("WebView2", StringComparison.Ordinal) ? "renderer" : area == "UI error" ? "ui" : area == "Unhandled process error" ? "process" : "background";
         var exception = error?.GetType().Name ?? "RendererFailure";
         var hresult = error?.HResult ?? 0;
         var stack = error != null ? new StackTrace(error, false).GetFrames() ?? [] : [];
         var frames = stack.Select(frame => frame.GetMethod())
             .Where(method => method?.DeclaringType?.Namespace == "PdfToolkit").Take(8)
             .Select(method => method!.DeclaringType!.Name + "." + method.Name).ToArray();
-        return new { schema, installation, build, architecture, os, area = area_category, exception, hresult, frames };
+        return new { schema, installation, build, architecture, os, area = category, exception, hresult, frames };
     }
 
     internal static void Capture(string area, Exception error)
