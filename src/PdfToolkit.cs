@@ -57,9 +57,8 @@ internal sealed class PdfFileTransfer : IDisposable
             var data = new byte[count];
             stream.ReadExactly(data);
             var done = stream.Position == stream.Length;
-            var result = (data, offset, done);
             if (done) Release(ticket);
-            return result;
+            return (data, offset, done);
         }
     }
 
