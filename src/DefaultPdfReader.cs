@@ -48,7 +48,7 @@ static class DefaultPdfReader
             return choice?.GetValue("ProgId") is string selected && !string.IsNullOrWhiteSpace(selected)
                 ? string.Equals(selected, ProgId, StringComparison.OrdinalIgnoreCase) : null;
         }
-        catch (Exception error) when (error is ArgumentException or NotSupportedException or System.IO.IOException or System.Security.SecurityException or UnauthorizedAccessException or ExternalException) { return null; }
+        catch (Exception error) when (error is ArgumentException or NotSupportedException or IOException or System.Security.SecurityException or UnauthorizedAccessException or ExternalException) { return null; }
     }
 
     internal static bool? MatchesExecutable(string? selected, string? current)
@@ -58,7 +58,7 @@ static class DefaultPdfReader
             if (string.IsNullOrWhiteSpace(selected) || string.IsNullOrWhiteSpace(current) || !Path.IsPathFullyQualified(selected) || !Path.IsPathFullyQualified(current)) return null;
             return string.Equals(Path.GetFullPath(selected), Path.GetFullPath(current), StringComparison.OrdinalIgnoreCase);
         }
-        catch (Exception error) when (error is ArgumentException or NotSupportedException or System.IO.IOException or System.Security.SecurityException) { return null; }
+        catch (Exception error) when (error is ArgumentException or NotSupportedException or IOException or System.Security.SecurityException) { return null; }
     }
 
     internal static string SettingsUriForBuild(int build) => build < Windows11Build ? "ms-settings:defaultapps" : SettingsUri;

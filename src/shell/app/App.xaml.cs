@@ -14,7 +14,7 @@ public partial class App : Application
 	{
 		base.OnStartup(e);
 		AppDomain.CurrentDomain.UnhandledException += (_, args) => AppDiagnostics.Record("Unhandled process error", args.ExceptionObject as Exception);
-		System.Threading.Tasks.TaskScheduler.UnobservedTaskException += (_, args) => { AppDiagnostics.Record("Background task error", args.Exception); args.SetObserved(); };
+		TaskScheduler.UnobservedTaskException += (_, args) => { AppDiagnostics.Record("Background task error", args.Exception); args.SetObserved(); };
 		DispatcherUnhandledException += (_, args) => {
 			AppDiagnostics.Record("UI error", args.Exception);
 			args.Handled = true;
